@@ -22,9 +22,9 @@ namespace NeighborBasket
 {
     /// <summary>Reads the settings, builds the basket session and hooks it into the game.</summary>
     [BepInPlugin(Guid, "Neighbor Basket", Version)]
-    [BepInDependency("com.dev.survivallog.exiledtoolkit", ">=0.11.0")]
+    [BepInDependency(OptionalLive.ToolkitGuid, OptionalLive.ToolkitVersion)]
     [BepInDependency(StackingGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.dev.survivallog.storagehub", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(StorageHubLink.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BasePlugin
     {
         private const string Guid = "com.dev.survivallog.neighborbasket";

@@ -555,10 +555,10 @@ internal sealed class BasketSession
             ? from
             : bagId;
         // An origin or bag id of zero is never moved to.
-        bool moved = back != 0 && _game.Move(take.ItemId, basketId, back, isWhole: true);
+        bool moved = back != 0 && _game.Move(take.ItemId, basketId, back, isWholeStack: true);
         // When the origin refuses the stack, the bag is tried once, but not twice if the bag was
         // already the target.
-        if (!moved && bagId != 0 && back != bagId) moved = _game.Move(take.ItemId, basketId, bagId, isWhole: true);
+        if (!moved && bagId != 0 && back != bagId) moved = _game.Move(take.ItemId, basketId, bagId, isWholeStack: true);
         _log($"take {config} back to {back}: {(moved ? "moved" : "refused")}");
         // Only the id entry is dropped; the config entry stays and still guides later takes of the
         // same config.
@@ -585,7 +585,7 @@ internal sealed class BasketSession
         // out of 5 gives a toast that says so.
         foreach (var item in station.InBasket)
         {
-            if (_game.Move(item.Id, screen.BasketId, station.BagId, isWhole: true))
+            if (_game.Move(item.Id, screen.BasketId, station.BagId, isWholeStack: true))
             {
                 _originById.Remove(item.Id);
                 continue;
@@ -620,7 +620,7 @@ internal sealed class BasketSession
         // The line is cleared first, so it holds only the gifts lined up here.
         _game.ClearLine();
         foreach (var gift in gifts)
-            if (_game.Move(gift.Id, screen.BasketId, station.BagId, isWhole: true))
+            if (_game.Move(gift.Id, screen.BasketId, station.BagId, isWholeStack: true))
             {
                 _originById.Remove(gift.Id);
                 if (_game.LineUpBreakdown(gift.Id)) lined++;
@@ -788,7 +788,7 @@ internal sealed class BasketSession
         _lastAppPrint = print;
         // The app gets no station; it works from the need line, the journal entries and the basket
         // alone.
-        _page.App(AppView.Json(line?.Need, line?.Tracker, station: null, WarnHours, _journal.Entries, isChinese, _basket));
+        _page.App(AppView.Json(line?.Need, line?.Tracker, troubleName: null, WarnHours, _journal.Entries, isChinese, _basket));
     }
 
     // Her whole basket panel, read and worked out in one go: the plan and the JSON.

@@ -5,6 +5,7 @@
  * key and value layout that EntrySize and the offsets describe.
  */
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime;
 
@@ -43,6 +44,41 @@ internal sealed class RawDictionary
             return null;
         }
         return new RawDictionary(dictionaryClass, entries, count);
+    }
+
+    // The dictionary's used entries as key and value addresses. The entries array's class is checked
+    // with IsEntryArray once, and must be that class from then on; free slots are skipped.
+    public bool TryReadEntries(nint dictionary, List<(nint Key, nint Value)> into)
+    {
+        if (dictionary == nint.Zero || Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(dictionary) != _class)
+        {
+            return false;
+        }
+        var entries = Marshal.ReadIntPtr(dictionary, _entriesOffset);
+        var count = Marshal.ReadInt32(dictionary, _countOffset);
+        if (entries == nint.Zero)
+        {
+            return count == 0;
+        }
+        var entriesClass = Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(entries);
+        if (_entriesClass == nint.Zero && IsEntryArray(entriesClass))
+        {
+            _entriesClass = entriesClass;
+        }
+        if (entriesClass != _entriesClass || count < 0 || count > (long)Marshal.ReadIntPtr(entries, 3 * nint.Size))
+        {
+            return false;
+        }
+        for (var index = 0; index < count; index++)
+        {
+            var entry = entries + RawList.ElementsAt + index * EntrySize;
+            // A free slot has a negative hashCode.
+            if (Marshal.ReadInt32(entry) >= 0)
+            {
+                into.Add((Marshal.ReadIntPtr(entry, KeyAt), Marshal.ReadIntPtr(entry, ValueAt)));
+            }
+        }
+        return true;
     }
 
     private static bool IsEntryArray(nint arrayClass)

@@ -1,11 +1,11 @@
 /*
  * Shows a message as a toast through the toolkit. The source label is picked by language and the
- * kind by the warning flag. The page status is refreshed every time, even when the text is empty
+ * kind by the mistake flag. The page status is refreshed every time, even when the text is empty
  * and no toast is requested.
  */
 using System;
 using ExiledToolkit;
-using NeighborBasket.Core.Texts;
+using static NeighborBasket.Core.Texts;
 
 namespace NeighborBasket.Adapters;
 
@@ -21,10 +21,10 @@ internal sealed class Toasts
         _log = log;
     }
 
-    public void Show(string? text, bool isWarning, bool isChinese)
+    public void Show(string? text, bool isMistake, bool isChinese)
     {
         if (!string.IsNullOrEmpty(text)
-            && ExiledToolkit.Toasts.Show(new ToastRequest(Source.Pick(isChinese), text!) { Kind = isWarning ? ToastKind.Warning : ToastKind.Info }).IsNone)
+            && ExiledToolkit.Toasts.Show(new ToastRequest(Source.Pick(isChinese), text!) { Kind = isMistake ? ToastKind.Warning : ToastKind.Info }).IsNone)
         {
             _log("a toast was not shown: " + text);
         }

@@ -116,10 +116,10 @@ public static class FillPlan
         }
         var plan = packer.Picks();
         // An empty plan with categories missing is still returned, so the caller gets the missing
-        // list. NoSpareUnit means some stack has more units than its config allows; NothingPacks
+        // list. Capped means some stack has more units than its config allows; NothingPacks
         // covers every other empty outcome.
         if (plan.Count == 0 && missing.Count == 0)
-            return Stopped(owned.Any(item => item.Count > Allowed(limits, item.ConfigId)) ? FillStop.NoSpareUnit : FillStop.NothingPacks);
+            return Stopped(owned.Any(item => item.Count > Allowed(limits, item.ConfigId)) ? FillStop.Capped : FillStop.NothingPacks);
         // The score covers only the packed units, not scoreNow, rounded to the nearest whole
         // number.
         return new FillResult(plan, missing, FillStop.None, false, (int)Math.Round(scorer.Score(plan.Select(pick => pick.Item))));
@@ -190,7 +190,7 @@ public static class FillPlan
         var plan = new Search(grid, shortlist, scorer, basket.FreeWeight, limits).Run();
         var score = (int)Math.Round(scorer.Score(plan.Select(pick => pick.Item)));
         if (plan.Count == 0 && missing.Count == 0)
-            return Stopped(usable.Any(item => item.Count > Allowed(limits, item.ConfigId)) ? FillStop.NoSpareUnit : FillStop.NothingPacks);
+            return Stopped(usable.Any(item => item.Count > Allowed(limits, item.ConfigId)) ? FillStop.Capped : FillStop.NothingPacks);
         return new FillResult(plan, missing, FillStop.None, wish.IsDying, score);
     }
 

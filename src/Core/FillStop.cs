@@ -12,4 +12,5 @@ public enum FillStop {
     Full,
     GoalMet,
     Capped,
+    NothingPacks,
 }

@@ -111,7 +111,7 @@ public static class Print
     /// <summary>
     /// The state and categories of a wish, and optionally the names by config id.
     /// </summary>
-    public static ulong Wish(BasketWish wish, IReadOnlyDictionary<int, string>? names)
+    public static ulong Wish(BasketWish wish, IReadOnlyDictionary<int, string>? names = null)
     {
         ulong print = Start;
 
