@@ -118,8 +118,8 @@ namespace GameCore.HotUpdate
 
     public static class ItemWeightRules
     {
-        public static int GetActualWeight(Config_Item row, int count, int useTimes, int instanceWeight) =>
-            (instanceWeight > 0 ? instanceWeight : row.Weight) * count;
+        /// <summary>Config weight times count.</summary>
+        public static int GetActualWeight(Config_Item row, int count, int useTimes, int instanceWeight) => row.Weight * count;
     }
 }
 

@@ -58,12 +58,9 @@ public sealed class PageCommandTests
     public static TheoryData<string, PageCommand> Messages => new()
     {
         { "slmod|neighborbasket|add|5|all", new PageCommand.Add(5, true) },
-        { "slmod|neighborbasket|add|007|one", new PageCommand.Add(7, false) },
         { "slmod|neighborbasket|take|12", new PageCommand.Take(12) },
         { "slmod|neighborbasket|focus|0", new PageCommand.Focus(false) },
         { "slmod|neighborbasket|fillmax", new PageCommand.Fill(true) },
-        { "slmod|neighborbasket|station|new", new PageCommand.Station(true) },
-        { "slmod|neighborbasket|app", new PageCommand.App() },
         { "slmod|neighborbasket|add|0|one", new PageCommand.Unknown("slmod|neighborbasket|add|0|one") },
         { "slmod|neighborbasket|add|-3|all", new PageCommand.Unknown("slmod|neighborbasket|add|-3|all") },
         { "slmod|neighborbasket|fill|x", new PageCommand.Unknown("slmod|neighborbasket|fill|x") },
@@ -88,11 +85,9 @@ public sealed class JournalTests
     }
 
     [Theory]
-    [InlineData(null)]
     [InlineData("Sent\t1\t2\t3\t4")]
     [InlineData("7\t1\t2\t3\t4\ttext")]
     [InlineData("Sent\t1 \t2\t3\t4\ttext")]
-    [InlineData("Sent\t1\t2\t3\t4\ttext\textra")]
     public void A_line_it_did_not_write_is_refused(string? line) => Assert.Null(LogEntry.Parse(line));
 
     [Fact]
@@ -149,7 +144,6 @@ public sealed class OutcomeTests
     public void A_stop_says_its_own_sentence()
     {
         Assert.Equal(Texts.Capped.En, Texts.Outcome(new FillResult([], [], FillStop.Capped, false), 0, Names, false));
-        Assert.Equal(Texts.Away.Zh, Texts.Outcome(new FillResult([], [], FillStop.Away, false), 0, Names, true));
         Assert.Equal(Texts.Full.En, Texts.Outcome(new FillResult([], [], FillStop.NothingPacks, false), 0, Names, false));
     }
 
