@@ -65,7 +65,7 @@ internal sealed class RawDictionary
         {
             _entriesClass = entriesClass;
         }
-        if (entriesClass != _entriesClass || count < 0 || count > (long)Marshal.ReadIntPtr(entries, 3 * nint.Size))
+        if (entriesClass != _entriesClass || count < 0 || count > RawList.LengthOf(entries))
         {
             return false;
         }

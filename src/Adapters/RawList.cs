@@ -37,6 +37,9 @@ internal sealed class RawList
     // Where an array's elements start: after its two-pointer header, its bounds and its length.
     public static readonly int ElementsAt = 4 * nint.Size;
 
+    // An array's length, which sits just before its elements.
+    public static long LengthOf(nint array) => (long)Marshal.ReadIntPtr(array, ElementsAt - nint.Size);
+
     // The list's items array and size. False when the list is not of the learnt class, or its array
     // is not of the class first seen or is shorter than the size.
     public bool TryItems(nint list, out nint items, out int size)
@@ -55,6 +58,6 @@ internal sealed class RawList
         }
         var itemsClass = Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(items);
         _itemsClass = _itemsClass == nint.Zero ? itemsClass : _itemsClass;
-        return itemsClass == _itemsClass && size >= 0 && size <= (long)Marshal.ReadIntPtr(items, 3 * nint.Size);
+        return itemsClass == _itemsClass && size >= 0 && size <= LengthOf(items);
     }
 }

@@ -25,15 +25,9 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) =>
-            (DependencyGUID, Flags) = (guid, flags);
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
 
-        public BepInDependency(string guid, string minimumVersion) =>
-            (DependencyGUID, Flags, MinimumVersion) = (guid, DependencyFlags.HardDependency, minimumVersion);
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public string? MinimumVersion { get; }
+        public BepInDependency(string guid, string minimumVersion) { }
     }
 
     public static class Paths

@@ -34,7 +34,7 @@ namespace GameCore.HotUpdate
 
     public sealed class Config_Item : Il2CppSystem.Object
     {
-        public int Id, Category, TradeValue, Weight, StackLimit, UseAction;
+        public int Category, TradeValue, Weight, StackLimit, UseAction;
         public float Satiety;
         public bool CantUse, IsForbidden;
         public Vector2Int Size = new(1, 1);

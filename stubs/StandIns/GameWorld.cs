@@ -126,7 +126,7 @@ namespace GameCore
             {
                 config._Config_Item_Dict[item.Id] = new Config_Item
                 {
-                    Id = item.Id, ItemName = "item_" + item.Id, Category = item.Category, TradeValue = item.Value,
+                    ItemName = "item_" + item.Id, Category = item.Category, TradeValue = item.Value,
                     Weight = item.Weight, StackLimit = item.StackLimit, Satiety = item.Satiety, IsForbidden = item.Forbidden,
                     Size = new Vector2Int(item.Size[0], item.Size[1]), UseAction = item.Use?.Action ?? 0, CantUse = item.Use?.CantUse ?? false,
                 };

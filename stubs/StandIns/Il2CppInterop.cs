@@ -66,9 +66,7 @@ namespace Il2CppSystem
     public sealed class Type : Object
     {
         private static readonly ConcurrentDictionary<System.Type, Type> Known = new();
-        public System.Type Managed { get; }
-        private Type(System.Type managed) => Managed = managed;
-        public static Type Of(System.Type managed) => Known.GetOrAdd(managed, key => new Type(key));
+        public static Type Of(System.Type managed) => Known.GetOrAdd(managed, _ => new Type());
     }
 }
 
@@ -82,9 +80,8 @@ namespace Il2CppSystem.Collections.Generic
         public List(IEnumerable<T> items) => _items.AddRange(items);
 
         public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -93,7 +90,6 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _entries = new();
 
-        public int Count => _entries.Count;
         public TValue this[TKey key] { get => _entries[key]; set => _entries[key] = value; }
         public bool TryGetValue(TKey key, out TValue value) => _entries.TryGetValue(key, out value!);
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => _entries.GetEnumerator();

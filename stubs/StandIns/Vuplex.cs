@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Vuplex web view: it keeps and prints every script it is sent (a script of many
- * lines only by its length), and HandleMessageEmitted passes a page message on to its listeners.
+ * lines only by its length), and HandleMessageEmitted says when a page message is passed on.
  */
 using System.Runtime.CompilerServices;
 
@@ -23,9 +23,6 @@ namespace Vuplex.WebView.Internal
     {
         private readonly List<string> _sent = new();
 
-        /// <summary>A message from the page that no one took before the web view passed it on.</summary>
-        public event EventHandler<string>? MessageEmitted;
-
         public IReadOnlyList<string> Sent { get { lock (_sent) return _sent.ToList(); } }
 
         public void ExecuteJavaScript(string javaScript, Action<string>? resultCallback)
@@ -43,10 +40,7 @@ namespace Vuplex.WebView.Internal
 
         /// <summary>The bridge calls this with each message the page posts.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void HandleMessageEmitted(string serializedMessage)
-        {
+        public void HandleMessageEmitted(string serializedMessage) =>
             Console.WriteLine("page message passed on: " + serializedMessage);
-            MessageEmitted?.Invoke(this, serializedMessage);
-        }
     }
 }
