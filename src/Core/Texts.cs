@@ -580,6 +580,7 @@ public static class Texts
         NoneFound, NotMoved, NoNeighbor, Away, Pending, Full, GoalMet, ProgressOne, ProgressEach,
         NotOpen, Food, CalledBack, NotAway, Failed, TierDrop, StruggleSoon, CrisisDeadline,
         Struggle, StruggleNeed, Streak, BasketSatiety,
+        HudTierDrop, HudStruggleSoon, HudCrisis, HudStruggle, HudDying, HudStreak, HudMore, HudTitle,
         PutAwayButton, PutAwayTitle, NoStorageHub,
         TakeAllButton, TakeAllTitle, TakeAllShort,
         BreakButton, BreakTitle, BreakStarted, BreakShort, Capped, Dying,
