@@ -1,8 +1,8 @@
 /*
  * The host's part, done as the game and BepInEx do it: a world file loaded into the game stand-in,
- * the Storage Hub and Stacking replacements loaded when the world has them, the toolkit and the
- * plug-in registered with the chainloader, Plugin made and loaded, frames that call each added
- * component's Update, and the lines a person types turned into page messages and game actions.
+ * the Storage Hub and Stacking replacements loaded when the world has them, the toolkit registered
+ * with the chainloader, Plugin made and loaded, frames that call each added component's Update,
+ * and the lines a person types turned into page messages and game actions.
  */
 using System.Reflection;
 using BepInEx;
@@ -32,11 +32,8 @@ public static class Host
         Paths.SetRoot(root);
         if (world.StorageHub) Assembly.Load(new AssemblyName("StorageHub"));
         if (world.Stacking) Assembly.Load(new AssemblyName("Stacking"));
-        var chainloader = IL2CPPChainloader.Instance;
-        chainloader.Plugins[ExiledToolkit.Toolkit.Guid] = new PluginInfo(new BepInPlugin(ExiledToolkit.Toolkit.Guid, "Exiled's Toolkit", "0.11.0"), null);
+        IL2CPPChainloader.Instance.Plugins[ExiledToolkit.Toolkit.Guid] = new PluginInfo();
         _plugin = new Plugin();
-        var metadata = typeof(Plugin).GetCustomAttribute<BepInPlugin>()!;
-        chainloader.Plugins[metadata.GUID] = new PluginInfo(metadata, _plugin);
         _plugin.Load();
         return game;
     }

@@ -218,11 +218,8 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Unity.IL2CPP
 {
-    public sealed class PluginInfo(BepInPlugin metadata, object? instance)
-    {
-        public BepInPlugin Metadata { get; } = metadata;
-        public object? Instance { get; } = instance;
-    }
+    /// <summary>A loaded plug-in; here only whether one is loaded is asked.</summary>
+    public sealed class PluginInfo;
 
     /// <summary>The loader: the plug-ins it loaded by GUID, and the components they added to Unity.</summary>
     public sealed class IL2CPPChainloader
