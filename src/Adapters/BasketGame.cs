@@ -194,7 +194,7 @@ internal sealed partial class BasketGame
 
         // Every input that shapes the stock is mixed in, so a change to grid size, weight, lead id
         // or any storage owner alone forces a rebuild.
-        ulong print = Print.Mix(14695981039346656037ul, _generation);
+        ulong print = Print.Mix(Print.Start, _generation);
         print = Print.Mix(print, basketId);
         print = Print.Mix(print, cols);
         print = Print.Mix(print, rows);
@@ -306,7 +306,7 @@ internal sealed partial class BasketGame
         _basketStamps.Clear();
         ReadHeld(items, basketId, _basketStamps);
 
-        ulong print = Print.Mix(14695981039346656037ul, _generation);
+        ulong print = Print.Mix(Print.Start, _generation);
         foreach (var stamp in _basketStamps)
         {
             print = Print.Mix(print, stamp.ConfigId);

@@ -37,12 +37,12 @@ internal sealed class BasketSession
     /// <summary>
     /// The category Names fills in with the Food text when the game supplies no name for it.
     /// </summary>
-    private const int StapleCategory = 1;
+    private const int StapleCategory = FillPlan.FoodCategory;
     /// <summary>
     /// Seed for the phone app print; SendApp mixes the journal version, need line, warning hours,
     /// language and basket into it.
     /// </summary>
-    private const ulong AppPrintStart = 14695981039346656037UL;
+    private const ulong AppPrintStart = Print.Start;
 
     /// <summary>
     /// Started once for the type, so every scheduled time in the session is measured in seconds

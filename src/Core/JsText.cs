@@ -23,7 +23,7 @@ public static class JsText
             if (c >= 0x20)
                 switch (c)
                 {
-                    case '<' or '\u2028' or '\u2029':
+                    case '<' or LineSeparator or ParagraphSeparator:
                         // Escaped so a `<` cannot close a `<script>` and the
                         // separators cannot break a line of script.
                         break;
