@@ -621,7 +621,7 @@ internal sealed partial class BasketGame
         {
             float trade = stamp.Count * row.TradeValue
                 * ItemValueDisplayHelper.GetEffectiveTradeUses(new ItemData(stamp.Pointer), row);
-            value = NeighborRules.ApplyFuelValueScale(category, (int)Math.Round((double)trade));
+            value = NeighborRules.ApplyFuelValueScale(category, (int)Math.Round(trade));
             if (weigh)
                 itemWeight = Math.Max(0, ItemWeightRules.GetActualWeight(row, stamp.Count, stamp.UseTimes, stamp.InstanceWeight));
         }
@@ -919,15 +919,15 @@ internal sealed partial class BasketGame
         {
             print = Print.Mix(print, Id);
             print = Print.Mix(print, OwnerId);
-            print = Print.Mix(print, (long)ConfigId);
-            print = Print.Mix(print, (long)Count);
-            print = Print.Mix(print, (long)UseTimes);
-            print = Print.Mix(print, (long)MaxUseTimes);
-            print = Print.Mix(print, (long)InstanceWeight);
-            print = Print.Mix(print, (long)Width);
-            print = Print.Mix(print, (long)Height);
-            print = Print.Mix(print, (long)X);
-            return Print.Mix(print, (long)Y);
+            print = Print.Mix(print, ConfigId);
+            print = Print.Mix(print, Count);
+            print = Print.Mix(print, UseTimes);
+            print = Print.Mix(print, MaxUseTimes);
+            print = Print.Mix(print, InstanceWeight);
+            print = Print.Mix(print, Width);
+            print = Print.Mix(print, Height);
+            print = Print.Mix(print, X);
+            return Print.Mix(print, Y);
         }
     }
 

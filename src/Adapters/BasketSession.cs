@@ -54,7 +54,7 @@ internal sealed class BasketSession
     private readonly GiftJournal _journal;
     private readonly WebPage _page;
     private readonly Toasts _toasts;
-    private readonly System.Action<string> _log;
+    private readonly Action<string> _log;
     /// <summary>
     /// Claimed when a page field takes focus and released on blur or when the page loses its
     /// script.
@@ -177,7 +177,7 @@ internal sealed class BasketSession
     public bool ShowCallBack { get; set; }
 
     public BasketSession(BasketGame game, GiftJournal journal, WebPage page, Toasts toasts,
-        System.Action<string> log)
+        Action<string> log)
     {
         _game = game;
         _journal = journal;
@@ -302,7 +302,7 @@ internal sealed class BasketSession
             // A home basket id of zero means there is nothing to read yet.
             if (home != 0) _game.ReadStock(home);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             // The first station is read when the page asks and the cache catches up then.
             _log($"reading home storage ahead of the first basket station failed, it is read when the station opens: {e.Message}");
@@ -379,10 +379,10 @@ internal sealed class BasketSession
                 case PageCommand.BreakDown: BreakDown(isChinese); break;
             }
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _log($"{What(command)} failed: {e}");
-            _toasts.Show(NeighborBasket.Core.Texts.Failed.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.Failed.Pick(isChinese), isMistake: true, isChinese);
         }
     }
 
@@ -410,7 +410,7 @@ internal sealed class BasketSession
         var screen = _game.OpenBasket();
         if (screen == null)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
@@ -419,7 +419,7 @@ internal sealed class BasketSession
         var stock = ReadStock(screen.BasketId);
         if (stock == null)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.Failed.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.Failed.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
@@ -442,7 +442,7 @@ internal sealed class BasketSession
         // short.
         if (plan.Picks.Count == 0)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.Outcome(plan, 0, Names(screen, isChinese), isChinese),
+            _toasts.Show(Texts.Outcome(plan, 0, Names(screen, isChinese), isChinese),
                 isMistake: true, isChinese);
             return;
         }
@@ -464,10 +464,10 @@ internal sealed class BasketSession
         {
             FinishFill(pending);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _log($"fill check failed: {e}");
-            _toasts.Show(NeighborBasket.Core.Texts.Failed.Pick(pending.IsChinese), isMistake: true, pending.IsChinese);
+            _toasts.Show(Texts.Failed.Pick(pending.IsChinese), isMistake: true, pending.IsChinese);
         }
     }
 
@@ -492,14 +492,14 @@ internal sealed class BasketSession
             }
         }
 
-        string toast = NeighborBasket.Core.Texts.Outcome(pending.Plan, short_, pending.Names, pending.IsChinese);
+        string toast = Texts.Outcome(pending.Plan, short_, pending.Names, pending.IsChinese);
         if (short_ > 0)
             _log($"fill: {short_} of {pending.Plan.Picks.Count} planned stacks did not reach the basket");
         // Satiety is added only while she is struggling and the basket reports a value; it is
         // floored, so 47.8 reads as 47.
         int? need = StruggleNeed();
         if (need != null && _game.BasketSatiety(pending.BasketId) is { } satiety)
-            toast += " " + NeighborBasket.Core.Texts.BasketSatiety.Say(pending.IsChinese, (int)System.Math.Floor(satiety), (int)need);
+            toast += " " + Texts.BasketSatiety.Say(pending.IsChinese, (int)Math.Floor(satiety), (int)need);
         // Any short stack makes the toast a mistake, even when the rest of the fill landed.
         _toasts.Show(toast, isMistake: short_ > 0, pending.IsChinese);
         // Pushed last, so the station refresh sees the parts that were just moved.
@@ -513,7 +513,7 @@ internal sealed class BasketSession
         // Adding is refused both when no basket is open and when the basket is away.
         if (screen == null || screen.Wish.IsAway)
         {
-            _toasts.Show(((screen == null ? NeighborBasket.Core.Texts.NotOpen : NeighborBasket.Core.Texts.Away)).Pick(isChinese),
+            _toasts.Show((screen == null ? Texts.NotOpen : Texts.Away).Pick(isChinese),
                 isMistake: true, isChinese);
             return;
         }
@@ -525,7 +525,7 @@ internal sealed class BasketSession
         // tried.
         if (GameCore.HotUpdate.NeighborRules.IsBasketForbidItem(config))
         {
-            _toasts.Show(NeighborBasket.Core.Texts.CannotTake.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.CannotTake.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
@@ -533,7 +533,7 @@ internal sealed class BasketSession
         _log($"add {config} ({(add.IsWholeStack ? "stack" : "one")}) from {bagId}: {(moved ? "moved" : "refused")}");
         // The source bag becomes the item's origin, so taking it back returns it there.
         if (moved) Remember(add.ItemId, config, bagId);
-        else _toasts.Show(NeighborBasket.Core.Texts.AddFailed.Say(isChinese, ownerName), isMistake: true, isChinese);
+        else _toasts.Show(Texts.AddFailed.Say(isChinese, ownerName), isMistake: true, isChinese);
         PushStation();
     }
 
@@ -563,7 +563,7 @@ internal sealed class BasketSession
         // Only the id entry is dropped; the config entry stays and still guides later takes of the
         // same config.
         if (moved) _originById.Remove(take.ItemId);
-        else _toasts.Show(NeighborBasket.Core.Texts.TakeFailed.Say(isChinese, name), isMistake: true, isChinese);
+        else _toasts.Show(Texts.TakeFailed.Say(isChinese, name), isMistake: true, isChinese);
         PushStation();
     }
 
@@ -573,7 +573,7 @@ internal sealed class BasketSession
         var screen = _game.OpenBasket();
         if (screen == null)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
@@ -596,7 +596,7 @@ internal sealed class BasketSession
 
         _log($"to bag: {station.InBasket.Count - stayed} of {station.InBasket.Count} stacks moved");
         if (stayed > 0)
-            _toasts.Show(NeighborBasket.Core.Texts.TakeAllShort.Say(isChinese, stayed, station.InBasket.Count),
+            _toasts.Show(Texts.TakeAllShort.Say(isChinese, stayed, station.InBasket.Count),
                 isMistake: true, isChinese);
         PushStation();
     }
@@ -608,7 +608,7 @@ internal sealed class BasketSession
         var screen = _game.OpenBasket();
         if (screen == null)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
@@ -631,9 +631,9 @@ internal sealed class BasketSession
         int started = lined > 0 && _game.StartLine() ? lined : 0;
         _log($"break down: {started} of {gifts.Count} gift(s) lined up ({string.Join(", ", gifts.Select(gift => gift.Name))})");
         if (started > 0)
-            _toasts.Show(NeighborBasket.Core.Texts.BreakStarted.Say(isChinese, started), isMistake: false, isChinese);
+            _toasts.Show(Texts.BreakStarted.Say(isChinese, started), isMistake: false, isChinese);
         if (started < gifts.Count)
-            _toasts.Show(NeighborBasket.Core.Texts.BreakShort.Say(isChinese, gifts.Count - started, gifts.Count),
+            _toasts.Show(Texts.BreakShort.Say(isChinese, gifts.Count - started, gifts.Count),
                 isMistake: true, isChinese);
         PushStation();
     }
@@ -707,7 +707,7 @@ internal sealed class BasketSession
 
     // The planner's caps by category, from the stacks at home, the stacks in the basket and the
     // fill share.
-    private System.Collections.Generic.IReadOnlyDictionary<int, int> Limits(StationData station) =>
+    private IReadOnlyDictionary<int, int> Limits(StationData station) =>
         FillPlan.Limits(HomeSources(station).Select(item => item.ToCandidate()),
             station.InBasket.Select(item => item.ToCandidate()), FillShare);
 
@@ -720,7 +720,7 @@ internal sealed class BasketSession
     {
         // Copied so adding the staple name never changes the screen's own dictionary.
         var names = new Dictionary<int, string>(screen.Names);
-        if (!names.ContainsKey(StapleCategory)) names[StapleCategory] = NeighborBasket.Core.Texts.Food.Pick(isChinese);
+        if (!names.ContainsKey(StapleCategory)) names[StapleCategory] = Texts.Food.Pick(isChinese);
         return names;
     }
 
@@ -755,7 +755,7 @@ internal sealed class BasketSession
             string? body = _feed.Next(json, isFresh, print);
             if (body != null) _page.Station(body);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _hasStationFailed = true;
             _log("the basket station failed and is off until the next start: " + e);
@@ -782,7 +782,7 @@ internal sealed class BasketSession
         // the basket is mixed in next.
         ulong print = Print.Mix(Print.Mix(Print.Mix(Print.Mix(AppPrintStart, _journal.Version),
             Print.Line(line?.Need, line?.Tracker)), WarnHours), isChinese);
-        print = NeighborBasket.Core.BasketView.Mix(print, _basket);
+        print = BasketView.Mix(print, _basket);
         // A fresh request always sends, even when the print has not moved.
         if (!isFresh && print == _lastAppPrint) return;
         _lastAppPrint = print;
@@ -815,7 +815,7 @@ internal sealed class BasketSession
             // battle or no need reading gives null.
             return ReadLine()?.Need is { StruggleState: 1, } need ? need.SatietyMin : null;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _log("reading the satiety she needs failed: " + e.Message);
             return null;
@@ -827,13 +827,13 @@ internal sealed class BasketSession
     {
         if (!StorageHubLink.IsAvailable)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.NoStorageHub.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.NoStorageHub.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
         if (_game.OpenBasket() == null)
         {
-            _toasts.Show(NeighborBasket.Core.Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
+            _toasts.Show(Texts.NotOpen.Pick(isChinese), isMistake: true, isChinese);
             return;
         }
 
@@ -870,7 +870,7 @@ internal sealed class BasketSession
             if (_basket == null || _basket.IsAway != away || !ReferenceEquals(_basket.Items, items))
                 SetBasket(new BasketState(away, items));
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _hasBasketFailed = true;
             _log("reading the basket failed, its status and the gift log are off until the next start: " + e);
@@ -909,7 +909,7 @@ internal sealed class BasketSession
             _journal.See(new BasketLook(_basket?.IsAway == true, _basketContents, line?.Progress ?? 0,
                 line?.Affinity ?? 0, time.GetDay(), time.GetHour24()));
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _hasGiftLogFailed = true;
             _log("the gift log failed and is off until the next start: " + e);
@@ -923,7 +923,7 @@ internal sealed class BasketSession
         // False means the basket was not away, which is reported as a mistake.
         bool done = _game.CallBack();
         _log(done ? "basket called back" : "call back: the basket is not away");
-        _toasts.Show((done ? NeighborBasket.Core.Texts.CalledBack : NeighborBasket.Core.Texts.NotAway).Pick(isChinese),
+        _toasts.Show((done ? Texts.CalledBack : Texts.NotAway).Pick(isChinese),
             isMistake: !done, isChinese);
     }
 
@@ -954,7 +954,7 @@ internal sealed class BasketSession
         {
             read = NeedReader.Read()?.Need;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _hasWarningsFailed = true;
             _log("reading the neighbor's state failed, warnings are off until the next start: " + e);
@@ -970,13 +970,13 @@ internal sealed class BasketSession
         if (!WarnStreak) state = state with { StreakDays = 0 };
         // The HUD alert lists every active warning each check; the toasts below only cover those
         // not shown before.
-        var active = ShowHudAlert ? NeighborBasket.Core.Warnings.Active(state, WarnHours) : Array.Empty<Warning>();
+        var active = ShowHudAlert ? Warnings.Active(state, WarnHours) : Array.Empty<Warning>();
         ShowHud(HudView.Json(active, isChinese, HudBasket));
         if (!AreWarningsOn) return;
 
         // Check returns only warnings missing from _shownWarnings, so each one toasts once per
         // battle.
-        foreach (var warning in NeighborBasket.Core.Warnings.Check(state, WarnHours, _shownWarnings))
+        foreach (var warning in Warnings.Check(state, WarnHours, _shownWarnings))
         {
             _log($"warning {warning.Kind}, {warning.HoursLeft} h left ({warning.Key}); " +
                  $"tier {state.Tier}, floor {state.TierFloor}, struggle {state.StruggleState}");

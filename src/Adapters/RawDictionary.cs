@@ -50,7 +50,7 @@ internal sealed class RawDictionary
     // with IsEntryArray once, and must be that class from then on; free slots are skipped.
     public bool TryReadEntries(nint dictionary, List<(nint Key, nint Value)> into)
     {
-        if (dictionary == nint.Zero || Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(dictionary) != _class)
+        if (dictionary == nint.Zero || IL2CPP.il2cpp_object_get_class(dictionary) != _class)
         {
             return false;
         }
@@ -60,7 +60,7 @@ internal sealed class RawDictionary
         {
             return count == 0;
         }
-        var entriesClass = Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(entries);
+        var entriesClass = IL2CPP.il2cpp_object_get_class(entries);
         if (_entriesClass == nint.Zero && IsEntryArray(entriesClass))
         {
             _entriesClass = entriesClass;
@@ -84,12 +84,12 @@ internal sealed class RawDictionary
     private static bool IsEntryArray(nint arrayClass)
     {
         // The element size must equal EntrySize before any field is looked up.
-        if (Il2CppInterop.Runtime.IL2CPP.il2cpp_array_element_size(arrayClass) != EntrySize)
+        if (IL2CPP.il2cpp_array_element_size(arrayClass) != EntrySize)
         {
             return false;
         }
         // The nested Entry type, whose fields hashCode/key/value are laid out against.
-        var entry = Il2CppInterop.Runtime.IL2CPP.il2cpp_class_get_element_class(arrayClass);
+        var entry = IL2CPP.il2cpp_class_get_element_class(arrayClass);
         if (entry == nint.Zero)
         {
             return false;
@@ -106,9 +106,9 @@ internal sealed class RawDictionary
 
     public static int FieldOffset(nint klass, string name)
     {
-        var field = Il2CppInterop.Runtime.IL2CPP.GetIl2CppField(klass, name);
+        var field = IL2CPP.GetIl2CppField(klass, name);
         // -1 means the class has no such field. Learn in both classes treats 0 or below as not
         // found.
-        return field == nint.Zero ? -1 : (int)Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(field);
+        return field == nint.Zero ? -1 : (int)IL2CPP.il2cpp_field_get_offset(field);
     }
 }

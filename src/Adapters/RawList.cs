@@ -38,7 +38,7 @@ internal sealed class RawList
     public static readonly int ElementsAt = 4 * nint.Size;
 
     // An array's length, which sits just before its elements.
-    public static long LengthOf(nint array) => (long)Marshal.ReadIntPtr(array, ElementsAt - nint.Size);
+    public static long LengthOf(nint array) => Marshal.ReadIntPtr(array, ElementsAt - nint.Size);
 
     // The list's items array and size. False when the list is not of the learnt class, or its array
     // is not of the class first seen or is shorter than the size.

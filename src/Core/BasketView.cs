@@ -67,7 +67,7 @@ namespace NeighborBasket.Core
             }
 
             // The count is mixed in after the items as a final term.
-            return Print.Mix(print, (long)basket.Items.Count);
+            return Print.Mix(print, basket.Items.Count);
         }
 
         private static string List(IReadOnlyList<string> items, bool isChinese)

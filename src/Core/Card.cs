@@ -46,12 +46,11 @@ public static class AppView
         else if (tracker is null) { yield return new CardView.CardRow(Texts.AppNoRescue.Pick(isChinese), "", "", ""); yield break; }
         else
         {
-            Tracker at = tracker;
-            yield return new CardView.CardRow(Texts.AppAffinity.Pick(isChinese), Texts.AppAffinityValue.Say(isChinese, at.Affinity, at.EndingAt), "", "");
-            yield return new CardView.CardRow(Texts.AppProgress.Pick(isChinese), at.Progress + " / " + at.ProgressMax, "", "");
+            yield return new CardView.CardRow(Texts.AppAffinity.Pick(isChinese), Texts.AppAffinityValue.Say(isChinese, tracker.Affinity, tracker.EndingAt), "", "");
+            yield return new CardView.CardRow(Texts.AppProgress.Pick(isChinese), tracker.Progress + " / " + tracker.ProgressMax, "", "");
             // The streak row is left out when the tracker counts no streak days.
-            if (at.StreakDays > 0) yield return new CardView.CardRow(Texts.AppStreak.Pick(isChinese), at.Streak + " / " + at.StreakDays, "", "");
-            yield return StrugglesLeft(at, isChinese);
+            if (tracker.StreakDays > 0) yield return new CardView.CardRow(Texts.AppStreak.Pick(isChinese), tracker.Streak + " / " + tracker.StreakDays, "", "");
+            yield return StrugglesLeft(tracker, isChinese);
         }
     }
 

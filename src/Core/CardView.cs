@@ -21,29 +21,27 @@ public static class CardView
     {
         // 【角色卡片内容】= 状态行 + 饱食度 + 当前麻烦 + 连续投食 + 救助进度。
         //   没有进入求助状态时只显示一个占位行。
-        NeedState state;
         // A null or inactive need ends the sequence after one placeholder row with an empty value.
         if (need == null || !need.IsActive)
         {
             yield return new CardRow(Texts.AppNoRescue.Pick(isChinese), "");
             yield break;
         }
-        state = need; // non-null after the guard (the analyzer can't tell from the negated condition)
 
         // 状态行：濒危 → 挣扎倒计时 → 紧急程度与下降计时。
-        yield return Condition(state, warnHours, isChinese);
+        yield return Condition(need, warnHours, isChinese);
 
         // Satiety shows only while struggling (state 1) with a positive minimum; the upper figure
         // is clamped up to the minimum, e.g. min 40 and high 30 shows 40 and 40.
-        if (state.StruggleState == 1 && state.SatietyMin > 0)
+        if (need.StruggleState == 1 && need.SatietyMin > 0)
         {
             yield return new CardRow(Texts.CardSatiety.Pick(isChinese),
-                Texts.CardSatietyValue.Say(isChinese, state.SatietyMin, Math.Max(state.SatietyMin, state.SatietyHigh)), "warn");
+                Texts.CardSatietyValue.Say(isChinese, need.SatietyMin, Math.Max(need.SatietyMin, need.SatietyHigh)), "warn");
         }
 
-        if (state.HasCrisis && state.CrisisDeadlineDay >= 0)
+        if (need.HasCrisis && need.CrisisDeadlineDay >= 0)
         {
-            var hours = Warnings.HoursToCrisis(state);
+            var hours = Warnings.HoursToCrisis(need);
             // A blank or whitespace trouble name falls back to the generic trouble label.
             var name = string.IsNullOrWhiteSpace(troubleName) ? Texts.CardTrouble.Pick(isChinese)
                 : Texts.CardTroubleOf.Say(isChinese, troubleName);
@@ -52,15 +50,15 @@ public static class CardView
         }
 
         // 连续投食：连续天数，以及今天是否已投食
-        if (state.StreakDays > 0)
+        if (need.StreakDays > 0)
         {
             // Consecutive days count only if the last send was today or yesterday; e.g. Day 10
             // with LastSendDay 8 shows 0.
-            var consecutive = state.LastSendDay >= 0 && state.LastSendDay >= state.Day - 1
-                ? state.ConsecutiveSendDays : 0;
-            bool sentToday = state.LastSendDay == state.Day;
+            var consecutive = need.LastSendDay >= 0 && need.LastSendDay >= need.Day - 1
+                ? need.ConsecutiveSendDays : 0;
+            bool sentToday = need.LastSendDay == need.Day;
             var streak = (sentToday ? Texts.CardStreakSent : Texts.CardStreakToday)
-                .Say(isChinese, consecutive, state.StreakDays);
+                .Say(isChinese, consecutive, need.StreakDays);
             // Warns when an existing run would break because today has not been fed yet.
             yield return new CardRow(Texts.AppStreak.Pick(isChinese), streak,
                 !sentToday && consecutive >= 1 ? "warn" : "");
@@ -68,10 +66,9 @@ public static class CardView
 
         if (tracker != null)
         {
-            var t = tracker;
             // 【救助进度】一行：进度 / 上限、好感、结局阈值
             yield return new CardRow(Texts.AppProgress.Pick(isChinese),
-                Texts.CardProgressValue.Say(isChinese, t.Progress, t.ProgressMax, t.Affinity, t.EndingAt));
+                Texts.CardProgressValue.Say(isChinese, tracker.Progress, tracker.ProgressMax, tracker.Affinity, tracker.EndingAt));
         }
     }
 
