@@ -149,15 +149,15 @@ internal sealed partial class BasketGame
         string weightError = null;
         float maxWeight = 0f, currentWeight = 0f;
         int cols = DefaultCols, rows = DefaultRows;
-        bool follow = true;
+        bool weigh = true;
         var pos = default(Vector2Int);
         float maxW = 0f;
-        bool weight = false;
-        // The bag config call can throw; then follow becomes false, weights stay 0, and the
+        bool isWeightLimited = false;
+        // The bag config call can throw; then weigh becomes false, weights stay 0, and the
         // message becomes part of the stock and its fingerprint.
         try
         {
-            if (items.TryGetTargetBagConfig(basketId, ref pos, ref maxW, ref weight))
+            if (items.TryGetTargetBagConfig(basketId, ref pos, ref maxW, ref isWeightLimited))
             {
                 // The game's rule, the basket's own: (0,0) is a bag with no grid picked for it.
                 if (pos.x > 0 && pos.y > 0)
@@ -168,7 +168,7 @@ internal sealed partial class BasketGame
 
                 // Weight is tracked only for a weight-limited bag with a positive limit; otherwise
                 // both maxWeight and currentWeight stay 0.
-                if (weight && maxW > 0f)
+                if (isWeightLimited && maxW > 0f)
                 {
                     maxWeight = maxW;
                     currentWeight = items.GetBagCurrentWeight(basketId);
@@ -177,7 +177,7 @@ internal sealed partial class BasketGame
         }
         catch (Exception error)
         {
-            follow = false;
+            weigh = false;
             weightError = error.Message;
         }
 
@@ -200,7 +200,7 @@ internal sealed partial class BasketGame
         print = Print.Mix(print, rows);
         print = Print.Mix(print, maxWeight);
         print = Print.Mix(print, currentWeight);
-        print = Print.Mix(print, follow);
+        print = Print.Mix(print, weigh);
         print = Print.Mix(print, weightError);
         print = Print.Mix(print, leadId);
 
@@ -242,11 +242,11 @@ internal sealed partial class BasketGame
             places.Add(PlaceOf(config, place.OwnerId, place.ConfigId));
 
         foreach (var stamp in _stamps)
-            storage.Add(RowOf(config, in stamp, false, follow));
+            storage.Add(RowOf(config, in stamp, false, weigh));
 
         foreach (var stamp in _basketStamps)
         {
-            var row = RowOf(config, in stamp, true, follow);
+            var row = RowOf(config, in stamp, true, weigh);
             baskets.Add(row);
             // Only basket rows feed the category set; storage rows do not.
             categories.Add(row.Category);

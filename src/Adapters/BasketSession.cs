@@ -478,7 +478,7 @@ internal sealed class BasketSession
         // The basket is read again here, after the wait, so short counts the whole stacks that are
         // not in it now.
         var held = _game.BasketItemIds(pending.BasketId);
-        int short_ = pending.Plan.Picks.Count(pick => !pick.IsPart && !held.Contains(pick.Item.ItemId));
+        int shortStacks = pending.Plan.Picks.Count(pick => !pick.IsPart && !held.Contains(pick.Item.ItemId));
         // A part is moved unit by unit from its owner into the basket.
         foreach (var part in pending.Plan.Picks.Where(pick => pick.IsPart))
         {
@@ -487,21 +487,21 @@ internal sealed class BasketSession
             int moved = _game.MoveUnits(part.Item.ItemId, part.Item.OwnerId, pending.BasketId, part.Item.Count);
             if (moved < part.Item.Count)
             {
-                short_++;
+                shortStacks++;
                 _log($"fill: {moved} of {part.Item.Count} of {part.Item.ConfigId} reached the basket");
             }
         }
 
-        string toast = Texts.Outcome(pending.Plan, short_, pending.Names, pending.IsChinese);
-        if (short_ > 0)
-            _log($"fill: {short_} of {pending.Plan.Picks.Count} planned stacks did not reach the basket");
+        string toast = Texts.Outcome(pending.Plan, shortStacks, pending.Names, pending.IsChinese);
+        if (shortStacks > 0)
+            _log($"fill: {shortStacks} of {pending.Plan.Picks.Count} planned stacks did not reach the basket");
         // Satiety is added only while she is struggling and the basket reports a value; it is
         // floored, so 47.8 reads as 47.
         int? need = StruggleNeed();
         if (need != null && _game.BasketSatiety(pending.BasketId) is { } satiety)
             toast += " " + Texts.BasketSatiety.Say(pending.IsChinese, (int)Math.Floor(satiety), (int)need);
         // Any short stack makes the toast a mistake, even when the rest of the fill landed.
-        _toasts.Show(toast, isMistake: short_ > 0, pending.IsChinese);
+        _toasts.Show(toast, isMistake: shortStacks > 0, pending.IsChinese);
         // Pushed last, so the station refresh sees the parts that were just moved.
         PushStation();
     }
@@ -678,22 +678,22 @@ internal sealed class BasketSession
     private FillResult Plan(BasketScreen screen, BasketStock stock)
     {
         var station = stock.Station;
-        bool isAvailable = StackingUnits.IsAvailable;
+        bool canSplit = StackingUnits.IsAvailable;
         // The key mixes the stock print, the wish print, the goal, the share and whether stacking
         // units are available; a change in any one of them plans again.
         ulong key = Print.Mix(Print.Mix(Print.Mix(Print.Mix(stock.Print, Print.Wish(screen.Wish)),
-                FillGoal), FillShare), isAvailable);
+                FillGoal), FillShare), canSplit);
         if (key == _planKey && _planCache != null) return _planCache;
 
         var sources = HomeSources(station);
-        // The seed is the score of what the basket already holds, passed to Goal as the starting
+        // scoreNow is the score of what the basket already holds, passed to Goal as the starting
         // point.
-        double seed = FillPlan.Score(station.InBasket.Select(item => item.ToCandidate()), screen.Wish,
+        double scoreNow = FillPlan.Score(station.InBasket.Select(item => item.ToCandidate()), screen.Wish,
             Array.Empty<int>(), Rates.Game);
         // Only home stacks are candidates, and the caps come from Limits over the same home stacks
         // and the basket.
         var result = FillPlan.Goal(screen.Wish, sources.Select(item => item.ToCandidate()).ToList(),
-            station.ToBasket(screen.Wish, stock.CategoriesInBasket), Rates.Game, FillGoal, seed, isAvailable, Limits(station));
+            station.ToBasket(screen.Wish, stock.CategoriesInBasket), Rates.Game, FillGoal, scoreNow, canSplit, Limits(station));
         _planKey = key;
         _planCache = result;
         return result;

@@ -26,12 +26,12 @@ public static class FillPlan
     /// <summary>
     /// What one item of a stack brings to the wish's score, and what the whole stack brings.
     /// </summary>
-    public static (double WithItem, double WithPart) ItemGain(Candidate item, BasketWish wish, IReadOnlyCollection<int> categoriesInBasket, Rates rates)
+    public static (double One, double Stack) ItemGain(Candidate item, BasketWish wish, IReadOnlyCollection<int> categoriesInBasket, Rates rates)
     {
         // The scorer is built as for a living neighbour with the wished categories, so the
         // category bonus counts.
         var scorer = new Scorer(Wanted(wish).ToList(), categoriesInBasket, rates, false);
-        // WithItem scores one unit with its value zeroed, which leaves only the bonus when the
+        // One scores one unit with its value zeroed, which leaves only the bonus when the
         // category is wished and absent, then adds the stack's rated value spread over its units.
         // Example: a wished, absent category rated 12 over 4 units with a bonus of 5 gives 5 + 3 =
         // 8 per item and 12 + 5 = 17 for the stack.
@@ -92,11 +92,11 @@ public static class FillPlan
         }
 
         // then, until the goal is reached: the wished stacks first, the others after
-        foreach (var glow in new[] { true, false })
+        foreach (var wished in new[] { true, false })
         {
             // Unwished stacks are tried only after the wished ones can no longer close the gap,
             // and stacks rated zero or less are never added here.
-            var leftover = usable.Where(item => scorer.IsWished(item) == glow && scorer.Rated(item) > 0).ToList();
+            var leftover = usable.Where(item => scorer.IsWished(item) == wished && scorer.Rated(item) > 0).ToList();
             while (packer.Gain < gap)
             {
                 var need = gap - packer.Gain;

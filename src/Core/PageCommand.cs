@@ -27,13 +27,13 @@ public abstract record PageCommand
     public static PageCommand Parse(string message)
     {
         if (!IsOurs(message)) return new Unknown(message);
-        var a = message![Prefix.Length..].Split('|');
+        var parts = message![Prefix.Length..].Split('|');
         // For example, "add|5|all" gives Add(5, true); a non-positive or non-numeric id, or a
         // third part other than "one" or "all", falls through.
-        if (a.Length == 3 && a[0] == "add" && Id(a[1]) is { } add && a[2] is "one" or "all")
-            return new Add(add, a[2] == "all");
-        if (a.Length == 2 && a[0] == "take" && Id(a[1]) is { } take) return new Take(take);
-        if (a.Length == 2 && a[0] == "focus" && a[1] is "0" or "1") return new Focus(a[1] == "1");
+        if (parts.Length == 3 && parts[0] == "add" && Id(parts[1]) is { } add && parts[2] is "one" or "all")
+            return new Add(add, parts[2] == "all");
+        if (parts.Length == 2 && parts[0] == "take" && Id(parts[1]) is { } take) return new Take(take);
+        if (parts.Length == 2 && parts[0] == "focus" && parts[1] is "0" or "1") return new Focus(parts[1] == "1");
         // Matches the whole text after the prefix, so "fill|x" becomes Unknown, while "app|new" is
         // matched as one literal.
         return message[Prefix.Length..] switch

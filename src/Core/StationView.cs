@@ -35,7 +35,7 @@ public static class StationView
         ISet<int> wanted = Wanted(wish);
         // The categories already in the basket; this set goes to FillPlan.ItemGain along with
         // every source item.
-        HashSet<int> rows = data.InBasket.Select(item => item.Category).ToHashSet();
+        HashSet<int> categoriesInBasket = data.InBasket.Select(item => item.Category).ToHashSet();
         StringBuilder json = new StringBuilder("{");
         // When there is no active need, the value is the empty string, not a missing key, so the
         // page always finds "day".
@@ -76,11 +76,11 @@ public static class StationView
         // A null gain, for a dying wish or a forbidden item, means no g1/gs keys are written and
         // the item sorts as 0. Because the dictionary indexer assigns, a repeated id keeps the
         // last gain computed for it.
-        Dictionary<long, (double A, double S)?> gains = new Dictionary<long, (double A, double S)?>(data.Sources.Count);
+        Dictionary<long, (double One, double Stack)?> gains = new Dictionary<long, (double One, double Stack)?>(data.Sources.Count);
         foreach (StationItem item in data.Sources)
             gains[item.Id] = wish.IsDying || item.IsForbidden
                 ? null
-                : FillPlan.ItemGain(item.ToCandidate(), wish, rows, Rates.Game);
+                : FillPlan.ItemGain(item.ToCandidate(), wish, categoriesInBasket, Rates.Game);
         json.Append(",\"items\":[");
         // Tracks whether the next item needs a leading comma; the loop below follows sorted order,
         // not list order, so an index cannot be used here.
@@ -101,9 +101,9 @@ public static class StationView
     /// changes the order) and finally by id.
     /// </summary>
     public static IEnumerable<StationItem> Ordered(IEnumerable<StationItem> items, ISet<int> wanted,
-                                                   System.Func<long, (double A, double S)?> gainOf = null) =>
-        items.OrderByDescending(item => gainOf?.Invoke(item.Id)?.A ?? 0)
-             .ThenByDescending(item => gainOf?.Invoke(item.Id)?.S ?? 0)
+                                                   System.Func<long, (double One, double Stack)?> gainOf = null) =>
+        items.OrderByDescending(item => gainOf?.Invoke(item.Id)?.One ?? 0)
+             .ThenByDescending(item => gainOf?.Invoke(item.Id)?.Stack ?? 0)
              .ThenByDescending(item => wanted.Contains(item.Category) && !item.IsForbidden)
              .ThenByDescending(item => item.Value)
              .ThenBy(item => item.Name, System.StringComparer.Ordinal)
@@ -127,7 +127,7 @@ public static class StationView
     /// Writes one item object. The keys are short, and the page reads them by these exact names.
     /// </summary>
     static void ItemJson(StringBuilder json, bool isAfterAnother, StationItem item,
-                         ISet<int> wanted, bool isInBasket, (double A, double S)? gain)
+                         ISet<int> wanted, bool isInBasket, (double One, double Stack)? gain)
     {
         if (isAfterAnother) json.Append(',');
         json.Append("{\"id\":").Append(item.Id);
@@ -145,8 +145,8 @@ public static class StationView
         json.Append(",\"no\":").Append(item.IsForbidden ? "true" : "false");
         // This pattern matches only when a gain is present. Each part is formatted by Gain, for
         // example 3.14 gives "3.1", 2.0 gives "2" and 12.6 gives "13".
-        if (gain is (double gA, double gS))
-            json.Append(",\"g1\":").Append(Gain(gA)).Append(",\"gs\":").Append(Gain(gS));
+        if (gain is (double one, double stack))
+            json.Append(",\"g1\":").Append(Gain(one)).Append(",\"gs\":").Append(Gain(stack));
         json.Append(",\"x\":").Append(item.X).Append(",\"y\":").Append(item.Y);
         // Breaks: only sent for an item already in the basket.
         if (isInBasket && item.Breaks) json.Append(",\"br\":true");
