@@ -80,7 +80,7 @@ public static class Print
 
             // Hours left are mixed as well as the stored deadline fields, so the print changes as
             // NowSeconds moves the countdown even when no stored field changes.
-            print = Mix(print, Warnings.HoursUntil(n.TierAnchorSeconds + n.TierDropHours * Warnings.SecondsPerHour, n.NowSeconds));
+            print = Mix(print, Warnings.HoursToDrop(n));
             print = Mix(print, Warnings.HoursUntil(n.StruggleDeadlineSeconds, n.NowSeconds));
         }
         else

@@ -11,7 +11,7 @@ namespace NeighborBasket.Core
 {
     public static class Warnings
     {
-        internal const int SecondsPerHour = 3600;
+        private const int SecondsPerHour = 3600;
 
         /// <summary>
         /// Adds keys to shown, so a warning whose key is already in the set is not returned again.
